@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(Sydania.Bills.BillsMod), "TT Interactive", "1.0.0", "Sydania")]
+
 namespace Sydania.Bills;
 
 public sealed class BillsMod : MelonMod

@@ -1,0 +1,6 @@
+namespace Sydania.Bills;
+
+public interface IWalletGame
+{
+    string AddBills(int amount);
+}
