@@ -19,7 +19,8 @@ new Thread(() =>
 }) { IsBackground = true }.Start();
 while (true)
 {
-    while (lines.TryTake(out string? line))
+    // One typed line per frame, as a player types between frames.
+    if (lines.TryTake(out string? line))
     {
         string[] words = line.Split(' ', 2);
         if (line == "quit") { mod.OnDeinitializeMelon(); return; }
