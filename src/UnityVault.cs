@@ -6,8 +6,9 @@ namespace Sydania.Bills;
 internal static class UnityVault
 {
     /// <summary>
-    /// Physical banknotes are objects named "Banknote" that carry a Rigidbody. The shredder intake
-    /// is the one object named "Intake". Only the active scene is searched, inactive parts included.
+    /// Physical banknotes are objects whose name holds "Banknote" and that carry a Rigidbody. The
+    /// shredder intake is the one object whose name holds "Intake". Only the active scene is
+    /// searched, inactive parts included.
     /// </summary>
     internal static bool TryFindDelivery(int amount, out Delivery delivery, out string reason)
     {

@@ -9,14 +9,9 @@ public class StartTests
     {
         string built = AppContext.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("stubs", "ShredABillion", "bin"));
         string game = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        foreach (string file in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
-        {
-            string copy = Path.Combine(game, Path.GetRelativePath(built, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
         Directory.CreateDirectory(Path.Combine(game, "ShredABillion_Data", "il2cpp_data"));
         Directory.CreateDirectory(Path.Combine(game, "UserData", "ValvoDex"));
+        foreach (string file in Directory.GetFiles(built)) File.Copy(file, Path.Combine(game, Path.GetFileName(file)));
         File.WriteAllText(Path.Combine(game, "UserData", "ValvoDex", "sydania-bills.cfg"), config);
         using Process process = Process.Start(new ProcessStartInfo(Path.Combine(game, "ShredABillion.exe"))
             { RedirectStandardInput = true, RedirectStandardOutput = true })!;
@@ -29,10 +24,12 @@ public class StartTests
     [Fact]
     public void StartsWithTheConfigAndRunsTheTestKey()
     {
-        string log = Run("gift_name=Lion\nbills=3\ntest_key=F2\nurl=ws://localhost:9/\n", "F2", "F9");
+        string log = Run("gift_name=Lion\nbills=3\ntest_key=F2\nurl=ws://localhost:9/\n", "F2", "F9", "load Main");
         Assert.Contains("TT Interactive ready. Gift=Lion, bills=3, test=F2, panic=F9.", log);
         Assert.Contains("Action (test key, 3 bills): Skipped: The full Windows x64 game is required.", log);
         Assert.Contains("Panic: cancelled 0 queued action(s).", log);
+        // The scene load and the quit each drop the queue.
+        Assert.Equal(2, log.Split("Session change: cancelled 0 queued action(s).").Length - 1);
     }
 
     [Fact]
