@@ -11,16 +11,16 @@ var info = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "Sydania.Bil
 var mod = (MelonMod)Activator.CreateInstance(info.SystemType)!;
 Console.WriteLine($"Loading {info.Name}.");
 mod.OnInitializeMelon();
-var lines = new BlockingCollection<string>();
+var lines = new ConcurrentQueue<string>();
 new Thread(() =>
 {
-    while (Console.ReadLine() is { } line) lines.Add(line.Trim());
-    lines.Add("quit");
+    while (Console.ReadLine() is { } line) lines.Enqueue(line.Trim());
+    lines.Enqueue("quit");
 }) { IsBackground = true }.Start();
 while (true)
 {
     // One typed line per frame, as a player types between frames.
-    if (lines.TryTake(out string? line))
+    if (lines.TryDequeue(out string? line))
     {
         string[] words = line.Split(' ', 2);
         if (line == "quit") { mod.OnDeinitializeMelon(); return; }
