@@ -2,18 +2,16 @@ namespace Sydania.Bills.Tests;
 
 public class SettingsTests
 {
+    private static (string, string, int, bool, string, string, string) Values(Settings settings) =>
+        (settings.Url.ToString(), settings.GiftName, settings.Bills, settings.Enabled, settings.TestKey, settings.PanicKey, settings.LogLevel);
+
     [Fact]
     public void ParseReadsEveryKeyIgnoringCaseUnderscoresAndComments()
     {
         Settings settings = Settings.Parse([
             "# gift_name=Lion", "URL = wss://example.test:9000/events", "Gift_Name=Lion", "giftname=Galaxy",
             "bills=10", "enabled=False", "test_key=f2", "PANIC_KEY=F12", "log_level=DEBUG"]);
-        Assert.Equal("wss://example.test:9000/events", settings.Url.ToString());
-        Assert.Equal("Galaxy", settings.GiftName);
-        Assert.Equal(10, settings.Bills);
-        Assert.False(settings.Enabled);
-        Assert.Equal(("F2", "F12"), (settings.TestKey, settings.PanicKey));
-        Assert.Equal("debug", settings.LogLevel);
+        Assert.Equal(("wss://example.test:9000/events", "Galaxy", 10, false, "F2", "F12", "debug"), Values(settings));
     }
 
     [Fact]
@@ -23,12 +21,7 @@ public class SettingsTests
             "url=http://localhost:21213/", "url=ws://localhost/#part", "url=localhost", "gift_name=", "bills=0",
             "bills=11", "bills=+5", "enabled=yes", "test_key=F13", "test_key=F01", "panic_key=8",
             "log_level=trace", "=Lion", "bills"]);
-        Assert.Equal("ws://localhost:21213/", settings.Url.ToString());
-        Assert.Equal("Rose", settings.GiftName);
-        Assert.Equal(8, settings.Bills);
-        Assert.True(settings.Enabled);
-        Assert.Equal(("F8", "F9"), (settings.TestKey, settings.PanicKey));
-        Assert.Equal("info", settings.LogLevel);
+        Assert.Equal(("ws://localhost:21213/", "Rose", 8, true, "F8", "F9", "info"), Values(settings));
     }
 
     [Fact]
